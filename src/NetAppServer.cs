@@ -30,7 +30,8 @@ namespace NetAppOntapAPI
                     if (logging) log.Debug($"Connection successful with {tls[runner]}");
                     connected = true;
                 }
-                catch (Exception e)
+                catch (Exception e) when (e is NotSupportedException || e.InnerException is HttpRequestException
+                    {HttpRequestError: HttpRequestError.SecureConnectionError})
                 {
                     if (logging) log.Debug($"Failed to setup connection: {e.Message}");
                     runner++;

@@ -28,7 +28,7 @@ while (true)
     var records = data.Elements().FirstOrDefault(x => x.Name == name || (string) x.Attribute("also") == name)
         ?.Elements().Where(r => values.All(v => r.Descendants().Any(x => x.Value == v))).ToList();
     var results = new XElement("results", new XAttribute("status", records == null ? "failed" : "passed"));
-    if (records == null) results.Add(new XAttribute("reason", "Unable to find API: " + name));
+    if (records == null) results.Add(new XAttribute("reason", "Unknown API: " + name));
     else if (name.EndsWith("-iter"))
         results.Add(records.Count > 0 ? new XElement("attributes-list", records) : null,
             new XElement("num-records", records.Count));

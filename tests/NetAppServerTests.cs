@@ -34,8 +34,7 @@ public class NetAppServerTests(Filer filer) : IClassFixture<Filer>
     private readonly NetAppServer server = filer.Connect("pw");
 
     [Fact]
-    public void WrongPasswordFails() => Assert.Equal("Failed opening connection to Filer, check TLS settings",
-        Assert.Throws<Exception>(() => filer.Connect("wrong")).Message);
+    public void WrongPasswordFails() => Assert.Throws<WebException>(() => filer.Connect("wrong"));
 
     [Theory]
     [InlineData("version=NetApp Release 9.8P4", "getVersion")]
