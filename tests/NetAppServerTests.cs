@@ -49,7 +49,7 @@ public class NetAppServerTests(Filer filer) : IClassFixture<Filer>
     [InlineData("path=/vol/vol1/lun1 uuid=lun-1 read-ops=70", "getLunCounter", "lun-1")]
     [InlineData("path=/vol/vol2/lun2 uuid=lun-2", "getLunCounter", "lun-2")]
     [InlineData("daily.0=snap-2", "getVolumeSnapshots", "vol-2")]
-    public void Job(string expected, string call, params object[] arguments) => Assert.Equal(expected, string.Join(" ",
+    public void Reads(string expected, string call, params object[] arguments) => Assert.Equal(expected, string.Join(" ",
         ((Dictionary<string, string>) typeof(NetAppServer).GetMethod(call).Invoke(server, arguments))
         .Select(x => $"{x.Key}={x.Value}")));
 }
