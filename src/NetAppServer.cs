@@ -160,8 +160,8 @@ namespace NetAppOntapAPI
 
         public Dictionary<string, string> getLunCounter(string uuid)
         {
-            var counter_element = Invoke(API.GetLuns(uuid));
-            var counter_lun = API.convertToDictionary(counter_element, API.CounterClass.Details, null);
+            var lun_element = Invoke(API.GetLuns(uuid));
+            var counter_lun = API.convertToDictionary(lun_element, API.CounterClass.Details, null);
             var counter_info = Invoke(API.GetLunInfo(counter_lun["path"]));
             if (!counter_info.GetChildContent("num-records").Equals("0"))
             {
